@@ -26,7 +26,7 @@ namespace ApiCal_Upgrade_Utility
             "failed: an applet could not be started.",
             "failed: an applet did not complete.",
             "failed: the firmware file could not be read.",
-            "failed: the device did not answer.",
+            "failed.",
         };
 
         private readonly ProgrammerWorker worker = new ProgrammerWorker();

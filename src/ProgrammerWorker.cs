@@ -208,8 +208,7 @@ namespace ApiCal_Upgrade_Utility.ProgrammerWorkerModel
             // progress report.
             completed.OperatingMode = parameters.OperatingMode;
 
-            // Any exception from an operation is swallowed here. The result then keeps the value
-            // it had before the call, which is ERC_OK.
+            // An exception from an operation ends it as ERC_FAILED.
             try
             {
                 // create the ATMEL object that is used by the operations below. 
@@ -243,7 +242,9 @@ namespace ApiCal_Upgrade_Utility.ProgrammerWorkerModel
                 }
              }
              catch (System.Exception)
-             {}
+             {
+                 result = EResultCodeType.ERC_FAILED;
+             }
              finally 
              {
                  // Disposed and cleared on every path, so each run must construct its own Atmel
@@ -559,6 +560,8 @@ namespace ApiCal_Upgrade_Utility.ProgrammerWorkerModel
                 // A missing or inaccessible file is reported before anything is written to flash.
                 return EResultCodeType.ERC_BAD_FILE;
             }
+            // So is an empty one, which has nothing to program and would divide by zero below.
+            if (totalLength == 0) return EResultCodeType.ERC_BAD_FILE;
 
             // Read the firmware file into the device. This will also program 
             // the Flash memory as a by-product of performing the Go operation.
@@ -670,12 +673,11 @@ namespace ApiCal_Upgrade_Utility.ProgrammerWorkerModel
             }
             catch (System.Exception)
             {
-                // Ignore the exception as it is probably just a failure on one write
-                // (which was just volatile memory). Continue.
+                // The file read or the transfer failed, so the flash is not fully written and
+                // must not be started.
+                return EResultCodeType.ERC_FAILED;
             }
 
-            // Also reached when the file read or the transfer threw, because the catch above falls
-            // through to here.
             return EResultCodeType.ERC_OK;
         }
 

@@ -112,6 +112,14 @@ namespace ApiCal_Upgrade_Utility.Tests
             Assert.Equal("Program failed: the firmware file could not be read.", Click("programButton"));
             Assert.Equal(new byte[4096], File.ReadAllBytes(board));
 
+            // A firmware file that another program holds open cannot be read for the upload.
+            File.WriteAllBytes(firmwarePath, new byte[] { 1, 2, 3 });
+            using (new FileStream(firmwarePath, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.Equal("Program failed.", Click("programButton"));
+            }
+            Assert.Equal(new byte[4096], File.ReadAllBytes(board));
+
             // The flash applet refuses a write past the end of the flash.
             File.WriteAllBytes(firmwarePath, new byte[5000]);
             Assert.Equal("Program failed: an applet did not complete.", Click("programButton"));
@@ -121,9 +129,12 @@ namespace ApiCal_Upgrade_Utility.Tests
             try
             {
                 Assert.Equal("Program failed: an applet could not be loaded.", Click("programButton"));
+                File.WriteAllBytes(applet, new byte[0]);
+                Assert.Equal("Program failed.", Click("programButton"));
             }
             finally
             {
+                File.Delete(applet);
                 File.Move(applet + ".moved", applet);
             }
 
@@ -155,7 +166,7 @@ namespace ApiCal_Upgrade_Utility.Tests
             Assert.InRange((DateTime.Now - time).TotalMinutes, -1, 1);
 
             StopDevice();
-            Assert.Equal("Set time failed: the device did not answer.", Click("setTimeButton"));
+            Assert.Equal("Set time failed.", Click("setTimeButton"));
         }
 
         [Fact]
