@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using System.ComponentModel;
 
@@ -300,8 +299,8 @@ namespace ApiCal_Upgrade_Utility.ProgrammerWorkerModel
 
         private EResultCodeType OperationDeviceSearch()
         {
-            List<string> bootNames = new List<String>();
-            List<string> programmedNames = new List<String>();
+            List<string> bootNames;
+            List<string> programmedNames = new List<string>();
             string firmwareVersion = null;
             string serialNumber = null;
             ApiCal.EBluetoothMode bluetoothStatus = ApiCal.EBluetoothMode.EBM_UNKNOWN;
@@ -483,7 +482,7 @@ namespace ApiCal_Upgrade_Utility.ProgrammerWorkerModel
             // Holds the worker for two seconds after the close before completion is reported.
             while (DateTime.Now < start.AddMilliseconds(2000))
             {
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
             }
 
             return result;
