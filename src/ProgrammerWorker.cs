@@ -200,7 +200,7 @@ namespace ApiCal_Upgrade_Utility.ProgrammerWorkerModel
             // Make sure the request for work has the correct parameter type.
             if (!(e.Argument is StartParameter)) return;
 
-            // Cast the parameter objecct to its concrete type.
+            // Cast the parameter object to its concrete type.
             StartParameter parameters = (StartParameter)e.Argument; 
 
             // Copied before any work starts because OnProgressChanged stamps this mode onto every
@@ -591,8 +591,8 @@ namespace ApiCal_Upgrade_Utility.ProgrammerWorkerModel
                             // per percent.
                             if (percentComplete != previousPercentComplete)
                             {
-                                ProgressParameter parameters = new ProgressParameter();
-                                this.ReportProgress(percentComplete, parameters);
+                                ProgressParameter progress = new ProgressParameter();
+                                this.ReportProgress(percentComplete, progress);
                             }
 
                             previousPercentComplete = percentComplete;
